@@ -88,6 +88,7 @@ namespace KerbolReimagined
 
         public void LateUpdate()
         {
+            if (ShouldCorrectMapLight()) ApplySunDirectionToMapLight();
         }
 
         private void HandleCameraPreCull(Camera renderCamera)
