@@ -69,7 +69,6 @@ namespace UnityEngine
 
     public enum HideFlags
     {
-        None,
         DontSave
     }
 
@@ -216,19 +215,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool isEnabled = true;
-
-        // Switching runs OnEnable or OnDisable, as in the engine.
-        public bool enabled
-        {
-            get { return isEnabled; }
-            set
-            {
-                if (isEnabled == value) return;
-                isEnabled = value;
-                if (gameObject.IsActive) Send(value ? "OnEnable" : "OnDisable");
-            }
-        }
+        public bool enabled = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -675,7 +662,6 @@ namespace UnityEngine
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp
     }
 
