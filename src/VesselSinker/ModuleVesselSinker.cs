@@ -84,7 +84,7 @@ namespace VesselSinker
         /// Manual disable clears this, so the next physics step in water does not switch the sinker
         /// straight back on.
         /// </summary>
-        [KSPField]
+        [KSPField(isPersistant = true)]
         public bool autoEnableInWater = true;
 
         /// <summary>
@@ -117,6 +117,8 @@ namespace VesselSinker
         /// -1 means inactive. It is reset on leaving water, so the soft start replays on re-entry.
         /// </summary>
         private float activeStartTime = -1f;
+        // Seen by the last physics step, so an off from the UI_Toggle counts as a manual disable.
+        private bool lastSinkerEnabled;
 
         // Several Sinker cores can exist on a ship while transferring/staging. Keep a shared
         // record so the last owner restores the exact original buoyancy value instead of caching
@@ -160,12 +162,18 @@ namespace VesselSinker
 
             bool inOceanWater = VesselIsInOceanWater(vessel, waterActivationAltitude);
 
+            if (lastSinkerEnabled && !sinkerEnabled)
+            {
+                autoEnableInWater = false;
+            }
+
             // Auto-enable once the vessel reaches ocean water.
             if (!sinkerEnabled && autoEnableInWater && inOceanWater)
             {
                 sinkerEnabled = true;
                 UpdateEventLabels();
             }
+            lastSinkerEnabled = sinkerEnabled;
 
             // Leaving water or disabling resets the ramp and gives every claimed part its original
             // buoyancy back.

@@ -144,6 +144,11 @@ namespace PluginTests
             Assert.False(sinker.sinkerEnabled);
             sinker.EnableSinkerAction(null);
             Assert.True(sinker.sinkerEnabled);
+            // Switched off with the UI toggle, it stays off in water too.
+            Step(1, sinker);
+            sinker.sinkerEnabled = false;
+            Step(1, sinker);
+            Assert.False(sinker.sinkerEnabled);
             sinker.DisableSinkerAction(null);
             Assert.False(sinker.sinkerEnabled);
             Assert.Equal("Enable Sinker", toggle.guiName);
