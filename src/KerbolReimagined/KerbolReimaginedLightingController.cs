@@ -140,17 +140,17 @@ namespace KerbolReimagined
             }
 
             // vessel.altitude is negative below sea level. Above it, this clamps to 0.
-            float cameraDepth = Mathf.Max(0.0f, -(float)vessel.altitude);
+            float vesselDepth = Mathf.Max(0.0f, -(float)vessel.altitude);
             Vector3 cameraPosition = renderCamera.transform.position;
             // Altitude of the camera itself, which can be under water while the vessel is not, or
             // the reverse.
-            double sharkCameraAltitude = vessel.mainBody.GetAltitude(new Vector3d(cameraPosition.x, cameraPosition.y, cameraPosition.z));
-            float shaderDepth = Mathf.Max(0.0f, -(float)sharkCameraAltitude);
+            double cameraAltitude = vessel.mainBody.GetAltitude(new Vector3d(cameraPosition.x, cameraPosition.y, cameraPosition.z));
+            float cameraDepth = Mathf.Max(0.0f, -(float)cameraAltitude);
             // Within 5 cm of the surface, both count as dry.
-            if (shaderDepth <= 0.05f && cameraDepth <= 0.05f) return false;
+            if (cameraDepth <= 0.05f && vesselDepth <= 0.05f) return false;
 
             body = vessel.mainBody;
-            depth = Mathf.Max(shaderDepth, cameraDepth);
+            depth = Mathf.Max(cameraDepth, vesselDepth);
             return true;
         }
 
@@ -177,16 +177,16 @@ namespace KerbolReimagined
             if (!TryGetMapLightTarget(out targetPosition)) return;
 
             Vector3d sunToBody = targetPosition - sunComponent.sun.position;
-            Vector3d incoming = sunComponent.sun.position - targetPosition;
-            if (sunToBody.sqrMagnitude < 1.0 || incoming.sqrMagnitude < 1.0) return;
+            Vector3d bodyToSun = sunComponent.sun.position - targetPosition;
+            if (sunToBody.sqrMagnitude < 1.0 || bodyToSun.sqrMagnitude < 1.0) return;
 
-            Vector3 sunward = ToNormalizedVector3(sunToBody);
-            Vector3 toward = ToNormalizedVector3(incoming);
-            Quaternion lightRotation = RotationLookingAlong(sunward);
+            Vector3 lightDirection = ToNormalizedVector3(sunToBody);
+            Vector3 sunward = ToNormalizedVector3(bodyToSun);
+            Quaternion lightRotation = RotationLookingAlong(lightDirection);
 
             ApplyLightRotation(sunComponent.sunLight, lightRotation);
             ApplyLightRotation(GetScaledSunLight(sunComponent), lightRotation);
-            ApplySunShaderDirection(sunComponent, toward);
+            ApplySunShaderDirection(sunComponent, sunward);
         }
 
         private static bool TryGetMapLightTarget(out Vector3d targetPosition)
