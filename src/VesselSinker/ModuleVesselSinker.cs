@@ -206,7 +206,7 @@ namespace VesselSinker
             // This is an upward speed, so it is negative. With target 0.9 and strength 1.5 it is
             // -1.35 m/s.
             float desiredDownward = -Mathf.Max(0f, targetSinkSpeed) * effectiveStrength;
-            float a = Mathf.Max(0f, sinkAcceleration) * effectiveStrength;
+            float baseSinkAccel = Mathf.Max(0f, sinkAcceleration) * effectiveStrength;
             float antiFloat = Mathf.Max(0f, antiFloatAcceleration) * effectiveStrength;
             float control = Mathf.Max(0f, descentControlAcceleration) * effectiveStrength;
 
@@ -214,7 +214,7 @@ namespace VesselSinker
             bool breakingSurface = vessel.altitude > -Mathf.Abs(surfaceBreakDepth);
             if (breakingSurface)
             {
-                a += Mathf.Max(0f, surfaceBreakAcceleration) * effectiveStrength;
+                baseSinkAccel += Mathf.Max(0f, surfaceBreakAcceleration) * effectiveStrength;
             }
 
             if (forceVesselVelocity)
@@ -249,7 +249,7 @@ namespace VesselSinker
 
                 float upwardSpeed = Vector3.Dot(body.velocity, up);
                 float accel = 0f;
-                float sinkAccel = a;
+                float sinkAccel = baseSinkAccel;
 
                 // Counter flotation while the part rises faster than maxUpwardSpeed.
                 if (upwardSpeed > maxUpwardSpeed)
@@ -395,7 +395,7 @@ namespace VesselSinker
         /// desiredUpwardSpeed is negative for descent. The vessel is only ever pushed down, never
         /// slowed.
         /// </summary>
-        private void ApplyVesselVelocityCorrection(Vector3 up, Vector3 down, float desiredUpwardSpeed, bool breakingSurface, float fixedDeltaTime, float strength)
+        private void ApplyVesselVelocityCorrection(Vector3 up, Vector3 down, float desiredUpwardSpeed, bool breakingSurface, float deltaTime, float strength)
         {
             Vector3 vel = vessel.GetSrfVelocity();
             float upwardSpeed = Vector3.Dot(vel, up);
@@ -413,7 +413,7 @@ namespace VesselSinker
 
             // Limited to the error, so the target is never overshot. For example, 3.75 m/s² * 0.02
             // s gives 0.075 m/s per call.
-            float change = Mathf.Min(error, correction * fixedDeltaTime);
+            float change = Mathf.Min(error, correction * deltaTime);
             if (change <= 0f)
             {
                 return;
@@ -579,10 +579,10 @@ namespace VesselSinker
         private void UpdateEventLabels()
         {
             // Looked up by method name, so this string must match ToggleSinker.
-            BaseEvent e = Events["ToggleSinker"];
-            if (e != null)
+            BaseEvent toggleEvent = Events["ToggleSinker"];
+            if (toggleEvent != null)
             {
-                e.guiName = sinkerEnabled ? "Disable Sinker" : "Enable Sinker";
+                toggleEvent.guiName = sinkerEnabled ? "Disable Sinker" : "Enable Sinker";
             }
         }
     }
