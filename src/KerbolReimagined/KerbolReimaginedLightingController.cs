@@ -314,8 +314,7 @@ namespace KerbolReimagined
 
         private static void AddLayerIfKnown(ref int hiddenLayerMask, string layerName)
         {
-            int layer = LayerMask.NameToLayer(layerName);
-            AddLayer(ref hiddenLayerMask, layer);
+            AddLayer(ref hiddenLayerMask, LayerMask.NameToLayer(layerName));
         }
 
         private static void AddLayersRecursive(GameObject root, ref int hiddenLayerMask)

@@ -49,7 +49,7 @@ namespace KerbolReimagined
             if (extraSkinFluxKw < 1000.0f) return; // Avoid tiny per-frame part noise.
 
             // Never lower the game's own value.
-            vessel.convectiveMachFlux = Math.Max(vessel.convectiveMachFlux, (double)(extraSkinFluxKw * 0.001f));
+            vessel.convectiveMachFlux = Math.Max(vessel.convectiveMachFlux, extraSkinFluxKw * 0.001f);
 
             for (int i = 0; i < vessel.parts.Count; ++i)
             {
@@ -62,11 +62,11 @@ namespace KerbolReimagined
                 // between. 2400 K gives about 0.94x.
                 float toleranceBonus = Mathf.Lerp(1.12f, 0.78f, Mathf.InverseLerp(1500.0f, 3200.0f, skinMaxTemp));
                 float partFluxKw = extraSkinFluxKw * toleranceBonus;
-                part.AddSkinThermalFlux((double)partFluxKw);
+                part.AddSkinThermalFlux(partFluxKw);
 
                 // On top of the skin flux, the profile's fraction goes into the part's internal
                 // heat and 65% into convection flux.
-                part.AddThermalFlux((double)(partFluxKw * profile.InternalFluxFraction));
+                part.AddThermalFlux(partFluxKw * profile.InternalFluxFraction);
                 part.thermalConvectionFlux += partFluxKw * 0.65f;
             }
         }

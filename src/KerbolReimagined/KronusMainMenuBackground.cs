@@ -170,8 +170,8 @@ namespace KerbolReimagined
                 return;
             }
 
-            float screenAspect = (float)Screen.width / Mathf.Max(1f, (float)Screen.height);
-            float textureAspect = (float)backgroundTexture.width / Mathf.Max(1f, (float)backgroundTexture.height);
+            float screenAspect = Screen.width / Mathf.Max(1f, Screen.height);
+            float textureAspect = backgroundTexture.width / Mathf.Max(1f, backgroundTexture.height);
 
             // Cover mode: avoid black side bars by cropping source UVs.
             float xMin = 0f;
